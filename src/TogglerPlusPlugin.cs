@@ -173,14 +173,10 @@ namespace StonewardsTogglerPlus
                 _buttonSetUpgrade.Invoke(card, new object[] { upgrade });
                 card.AddToClassList(AddedClass);
                 RefreshAddedToggle(card);
-                // The card and upgrade are copied into locals made inside the loop, so each
-                // callback captures its own card and upgrade.
-                var currentCard = card;
-                var currentUpgrade = upgrade;
                 // Both a mouse click and a navigation submit open the details panel, so the card
                 // also works with keyboard or controller input.
-                card.RegisterCallback<ClickEvent>(_ => ShowDetails(menu, currentUpgrade, currentCard));
-                card.RegisterCallback<NavigationSubmitEvent>(_ => ShowDetails(menu, currentUpgrade, currentCard));
+                card.RegisterCallback<ClickEvent>(_ => ShowDetails(menu, upgrade, card));
+                card.RegisterCallback<NavigationSubmitEvent>(_ => ShowDetails(menu, upgrade, card));
                 parent.Add(card);
                 // The id is recorded right away so a duplicate later in the same enumeration is
                 // not added twice.
