@@ -222,7 +222,7 @@ internal static class ClassRingRules
     /// </summary>
     private static string Serialize(HashSet<string> ids) => string.Join(",", ids.OrderBy(id => id, StringComparer.Ordinal).Select(Uri.EscapeDataString));
 
-    private static bool IsUpgradeButton(object button, out RogueLikeUpgradeSO upgrade)
+    private static bool IsRingOrTomeButton(object button, out RogueLikeUpgradeSO upgrade)
     {
         upgrade = _buttonUpgrade?.GetValue(button) as RogueLikeUpgradeSO;
         return upgrade != null && (upgrade.UpgradeCategory == UpgradeCategory.Ring || upgrade.UpgradeCategory == UpgradeCategory.Tome);
@@ -234,7 +234,7 @@ internal static class ClassRingRules
     /// </summary>
     private static bool BeforeToggleClick(object __instance)
     {
-        if (!IsUpgradeButton(__instance, out var item) || !HasPurchasedToggler())
+        if (!IsRingOrTomeButton(__instance, out var item) || !HasPurchasedToggler())
             return true;
         var category = item.UpgradeCategory;
         if (!Selected.TryGetValue(category, out var cls) || cls == null)
@@ -258,7 +258,7 @@ internal static class ClassRingRules
     /// </summary>
     private static void AfterRefreshToggle(object __instance)
     {
-        if (_toggleCheck == null || !IsUpgradeButton(__instance, out var item)) return;
+        if (_toggleCheck == null || !IsRingOrTomeButton(__instance, out var item)) return;
         var category = item.UpgradeCategory;
         if (!Selected.TryGetValue(category, out var cls) || cls == null) return;
         if (_toggleCheck.GetValue(__instance) is not VisualElement box) return;
@@ -382,7 +382,7 @@ internal static class ClassRingRules
     {
         foreach (var visual in root.Query<VisualElement>().ToList())
         {
-            if (_nativeButtonType == null || !_nativeButtonType.IsInstanceOfType(visual) || visual.parent == null || !IsUpgradeButton(visual, out var item) || item.UpgradeCategory != category) continue;
+            if (_nativeButtonType == null || !_nativeButtonType.IsInstanceOfType(visual) || visual.parent == null || !IsRingOrTomeButton(visual, out var item) || item.UpgradeCategory != category) continue;
             if (_buttonCanClick != null && _buttonCanClick.GetValue(visual) is bool canClick && !canClick) continue;
             return visual.parent;
         }
@@ -490,14 +490,14 @@ internal static class ClassRingRules
         {
             Selected.TryGetValue(category, out var cls);
             foreach (var child in panel.Grid.Children())
-                if (_nativeButtonType.IsInstanceOfType(child) && IsUpgradeButton(child, out var ring) && ring.UpgradeCategory == UpgradeCategory.Ring)
+                if (_nativeButtonType.IsInstanceOfType(child) && IsRingOrTomeButton(child, out var ring) && ring.UpgradeCategory == UpgradeCategory.Ring)
                     child.style.display = !cls.HasValue || IsAvailableToClass(ring, cls.Value) ? DisplayStyle.Flex : DisplayStyle.None;
         }
         // RefreshToggle is patched, so invoking it reapplies the per-class check marks; one
         // failing button does not stop the rest.
         foreach (var visual in root.Query<VisualElement>().ToList())
         {
-            if (_nativeButtonType.IsInstanceOfType(visual) && IsUpgradeButton(visual, out var item) && item.UpgradeCategory == category)
+            if (_nativeButtonType.IsInstanceOfType(visual) && IsRingOrTomeButton(visual, out var item) && item.UpgradeCategory == category)
                 try { _refreshToggle.Invoke(visual, null); } catch { }
         }
     }
